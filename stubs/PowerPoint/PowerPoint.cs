@@ -196,18 +196,27 @@ namespace Microsoft.Office.Interop.PowerPoint
             CurrentShowPosition = index;
         }
 
+        /* Ends the show; once it has ended, its window is gone */
         public void Exit()
         {
+            if (CurrentShowPosition == 0)
+            {
+                throw new COMException("The slide show window is not open");
+            }
             CurrentShowPosition = 0;
             RegisterForegroundWindow(null);
         }
 
-        /* Right arrow: the next slide, past the last the end screen, where it stays; left arrow: back, not below slide 1 */
+        /* Right arrow: the next slide, past the last the end screen, past that the show ends; left arrow: back, not below slide 1 */
         private void PressKey(byte key)
         {
-            if (key == 0x27)
+            if (key == 0x27 && CurrentShowPosition > slideCount)
             {
-                CurrentShowPosition = Math.Min(CurrentShowPosition + 1, slideCount + 1);
+                Exit();
+            }
+            else if (key == 0x27)
+            {
+                CurrentShowPosition += 1;
             }
             else if (key == 0x25)
             {

@@ -14,20 +14,26 @@ namespace gChatServer.Tests
         private static readonly byte[] slide1 = Encoding.ASCII.GetBytes("first slide");
         private static readonly byte[] slide2 = Encoding.ASCII.GetBytes("second");
         private readonly string dir = Directory.CreateTempSubdirectory("gChatServer").FullName;
-        private readonly Process server;
+        private Process server;
 
         public ServerTests()
         {
             string slides = Directory.CreateDirectory(Path.Combine(dir, "slides")).FullName;
             File.WriteAllBytes(Path.Combine(slides, "1.png"), slide1);
             File.WriteAllBytes(Path.Combine(slides, "2.png"), slide2);
+            server = Start(slides);
+        }
+
+        private Process Start(string slides)
+        {
             string exe = Path.Combine(AppContext.BaseDirectory, "../../../../../src/gChatServer/gChatServer/bin/Debug/net48/gChatServer.exe");
             ProcessStartInfo start = new ProcessStartInfo("mono", exe) { WorkingDirectory = dir, RedirectStandardOutput = true };
             start.Environment["POWERPOINT_SLIDES"] = slides;
-            server = Process.Start(start);
-            Assert.EndsWith(":8001", server.StandardOutput.ReadLine());
-            Assert.Equal("Server is listening...", server.StandardOutput.ReadLine());
-            server.StandardOutput.ReadToEndAsync();
+            Process process = Process.Start(start);
+            Assert.EndsWith(":8001", process.StandardOutput.ReadLine());
+            Assert.Equal("Server is listening...", process.StandardOutput.ReadLine());
+            process.StandardOutput.ReadToEndAsync();
+            return process;
         }
 
         public void Dispose()
@@ -43,7 +49,7 @@ namespace gChatServer.Tests
             {
                 try
                 {
-                    return new TcpClient("127.0.0.1", 8001);
+                    return new TcpClient("127.0.0.1", 8001) { ReceiveTimeout = 10000 };
                 }
                 catch (SocketException) when (tries < 50)
                 {
@@ -78,6 +84,13 @@ namespace gChatServer.Tests
             /* No show runs: the arrows send no key */
             Assert.Equal(slide1, Send(client, "R\n"));
             Assert.Equal(slide1, Send(client, "LL"));
+            /* With no presentation open there is no slide: -1 */
+            server.Kill();
+            server.WaitForExit();
+            server = Start(Path.Combine(dir, "none"));
+            using TcpClient alone = Connect();
+            Assert.Null(Send(alone, "X\n"));
+            Assert.Null(Send(alone, "S\n"));
         }
 
         [Fact]
@@ -108,9 +121,15 @@ namespace gChatServer.Tests
             Assert.Equal(slide1, Send(client, "L\n"));
             Assert.Equal(slide2, Send(client, "R\n"));
             Assert.Null(Send(client, "R\n"));
-            Assert.Null(Send(client, "R\n"));
             Assert.Equal(slide2, Send(client, "L\n"));
             Assert.Equal(slide1, Send(client, "L\n"));
+            Assert.Equal(slide2, Send(client, "R\n"));
+            Assert.Null(Send(client, "R\n"));
+            /* Past its end screen the show ends; S then finds it ended, and the next S starts it again */
+            Assert.Equal(slide1, Send(client, "R\n"));
+            Assert.Equal(slide1, Send(client, "S\n"));
+            Assert.Equal(slide1, Send(client, "S\n"));
+            Assert.Equal(slide2, Send(client, "R\n"));
         }
 
         [Fact]
@@ -120,6 +139,13 @@ namespace gChatServer.Tests
             {
                 Assert.Equal(slide1, Send(first, "X\n"));
             }
+            /* A connection that resets ends only its own thread */
+            using (TcpClient reset = Connect())
+            {
+                Assert.Equal(slide1, Send(reset, "X\n"));
+                reset.Client.Close(0);
+            }
+            Assert.False(server.WaitForExit(1000));
             using TcpClient second = Connect();
             Assert.Equal(slide1, Send(second, "X\n"));
         }

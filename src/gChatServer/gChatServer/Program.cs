@@ -142,12 +142,14 @@ namespace gChatServer
                 else
                 {
                     Console.WriteLine("Active Presentation is nothing");
-                    return null;
+                    sendError(client);
+                    return new byte[0];
                 }
             }
             catch (Exception e)
             {
-                return null;
+                sendError(client);
+                return new byte[0];
             }
 
         }
@@ -182,9 +184,16 @@ namespace gChatServer
             }
             catch
             {
-                index = pptApplication.SlideShowWindows[1].View.CurrentShowPosition;
-                isShow = true;
-                Console.WriteLine("getSlideIndex() : " + index + " boolean" + isShow);
+                try
+                {
+                    index = pptApplication.SlideShowWindows[1].View.CurrentShowPosition;
+                    isShow = true;
+                    Console.WriteLine("getSlideIndex() : " + index + " boolean" + isShow);
+                }
+                catch
+                {
+                    isShow = false;
+                }
             }
             return index;
 
@@ -254,6 +263,8 @@ namespace gChatServer
 
 
             Console.WriteLine("Connect Android  (" + counter + ")");
+            try
+            {
                 bytesRead = 0;
 
                 getSlideTotalIndex();
@@ -326,7 +337,11 @@ namespace gChatServer
                         else if (isPlaying)
                         {
 
-                            show.View.Exit();
+                            try
+                            {
+                                show.View.Exit();
+                            }
+                            catch (System.Runtime.InteropServices.COMException e) { }
                             isPlaying = false;
                             isShow = false;
                         }
@@ -359,7 +374,12 @@ namespace gChatServer
                         sendImage(stream, getThumb(stream, getSlideIndex()));
                     }
                 }
-            tcpClient.Close();
+            }
+            catch (System.IO.IOException e) { }
+            finally
+            {
+                tcpClient.Close();
+            }
         }
     }
 }
