@@ -33,7 +33,7 @@ namespace gChatServer
         private static int counter = 0;
         private Dictionary<string, byte> keypacket = new Dictionary<string, byte>()
         {
-            { "left" , (byte)0x25 }, { "right" , (byte)0x27 }
+            { "left" , 0x25 }, { "right" , 0x27 }
         };
 
         /* Port 연결 */
