@@ -273,10 +273,10 @@ namespace gChatServer
                 {
                     /* RECV data */
                     bytesRead = stream.Read(message, 0, 4096);
-                    string a = Encoding.UTF8.GetString(message, 0, bytesRead);
+                    string data = Encoding.UTF8.GetString(message, 0, bytesRead);
 
-                    Console.WriteLine("text Length :" + a.Length);
-                    Console.WriteLine("Recive data : " + a);
+                    Console.WriteLine("text Length :" + data.Length);
+                    Console.WriteLine("Recive data : " + data);
 
 
                     /* Recive msg size = 0 */
@@ -289,7 +289,7 @@ namespace gChatServer
                         counter -= 1;
                         break;
                     }
-                    else if (a == "L\n" || a == "LL")
+                    else if (data == "L\n" || data == "LL")
                     {
                         if (isShow)
                         {
@@ -301,7 +301,7 @@ namespace gChatServer
                             catch (System.IO.IOException e) { }
                         }
                     }
-                    else if (a == "R\n" || a == "RR")
+                    else if (data == "R\n" || data == "RR")
                     {
                         /* 슬라이드 쇼 on */
                         if (isShow)
@@ -311,7 +311,7 @@ namespace gChatServer
                         }
                     }
 
-                    else if (a == "S\n" || a == "SS")
+                    else if (data == "S\n" || data == "SS")
                     {
                         if (!isPlaying)
                         {
@@ -348,7 +348,7 @@ namespace gChatServer
 
                     }
                     /* 클라이언트 서비스 종료 */
-                    else if (a == "Q\n" || a == "QQ")
+                    else if (data == "Q\n" || data == "QQ")
                     {
                         bytesRead = 0;
                         if (isPlaying)
